@@ -26,7 +26,6 @@ using CartActivator;
 using FundamentalLib.Utilities;
 using static FundamentalLib.DLog;
 using LibreHardwareMonitor.Hardware;
-using ArmPlugin.Guard;
 
 namespace ZenbeRia;
 

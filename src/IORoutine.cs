@@ -49,7 +49,7 @@ namespace ZenbeRia
             cart.ReadGood1 = cart.KivaComponentAdapter.ReadGood1();
             cart.ReadGood2 = cart.KivaComponentAdapter.ReadGood2();
             cart.ReadGood3 = cart.KivaComponentAdapter.ReadGood3();
-            cart.ReadGood3 = cart.KivaComponentAdapter.ReadGood4();
+            cart.ReadGood4 = cart.KivaComponentAdapter.ReadGood4();
 
             // cart.BrakeEnable is set by the debug panel's brake switch in Remote. The full state
             // is written on every input pass, not only when it changes.
