@@ -724,10 +724,14 @@ public class CartDefinition : DiffWheelCartDefinition
                     }
                 }
                 // Example: cores reading 3000 and 3400 MHz give a min of 3.0, a max of 3.4 and an
-                // average of (6400 / 2) / 1000 = 3.2 GHz.
-                CpuClockSpeedMin = minFreq / 1000;
-                CpuClockSpeedMax = maxFreq / 1000;
-                CpuClockSpeedAverage = sumFreq / coreCount / 1000;
+                // average of (6400 / 2) / 1000 = 3.2 GHz. A pass with no core clock read keeps the
+                // previous values.
+                if (coreCount > 0)
+                {
+                    CpuClockSpeedMin = minFreq / 1000;
+                    CpuClockSpeedMax = maxFreq / 1000;
+                    CpuClockSpeedAverage = sumFreq / coreCount / 1000;
+                }
 
 
                 DLog.Log($"CPU" +
