@@ -16,7 +16,7 @@ namespace ZenbeRia
             {
                 if (!cart.GhostMode)
                 {
-                    while (cart.State == -1)
+                    if (cart.State == -1)
                         return;
                     cart.GyrosTh = cart.KivaComponentAdapter.ReadGyrosTheta();
                 }

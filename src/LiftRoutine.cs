@@ -196,7 +196,7 @@ namespace ZenbeRia
                 {
                     // Returns without reading or writing while State is -1, so no new speed is
                     // sent that cycle.
-                    while (cart.State == -1)
+                    if (cart.State == -1)
                         return;
 
                     Read(); //读信息
