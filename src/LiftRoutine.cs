@@ -135,7 +135,7 @@ namespace ZenbeRia
                 cart.RotateSpeed = 0.0f;
                 // C#'s % keeps the dividend's sign, so a difference of -30 stays -30 here rather
                 // than becoming 330.
-                cart.RotateZeroPos = ((cart.RawRotatePos - cart.RotateBias)) % 360;
+                cart.RotateZeroPos = (cart.RawRotatePos - cart.RotateBias) % 360;
 
                 // 计算旋转零点偏差值
                 var fpid = new PIDController(CurrentRotatePosition, 20, 0f, 0)
@@ -153,7 +153,7 @@ namespace ZenbeRia
                 }
 
                 cart.RotateSpeed = 0.0f;
-                cart.RotateZeroPos = ((cart.RawRotatePos - cart.RotateBias)) % 360;
+                cart.RotateZeroPos = (cart.RawRotatePos - cart.RotateBias) % 360;
             }
 
             #endregion
@@ -260,7 +260,7 @@ namespace ZenbeRia
             #endregion
 
             #region 手柄模式
-            if (cart.GamepadConnected && cart.GamepadConnected && CartDefinition.testPriority(4, "GamepadMode"))
+            if (cart.GamepadConnected && CartDefinition.testPriority(4, "GamepadMode"))
             {
                 if (cart.GamepadDPadUpPressed)
                 {
@@ -296,7 +296,7 @@ namespace ZenbeRia
 
             // Zeroes the sent speeds when AlarmLevel is 2, WaitStart is set or PreparaStart is
             // set.
-            if (!(cart.AlarmLevel != 2 && !cart.WaitStart) || cart.PreparaStart)
+            if (cart.AlarmLevel == 2 || cart.WaitStart || cart.PreparaStart)
             {
                 liftSpeed = rotateSpeed = 0;
             }
