@@ -22,8 +22,7 @@ namespace ZenbeRia
             // A commanded lift speed with no actual movement at priority 0 goes to TriggerOnce
             // with 3000. Its action latches OverliftTime, which only a reset press clears.
             TriggerOnce(currentPriority == 0 && cart.LiftSpeed != 0 && cart.ActualLiftSpeed == 0, 3000, () => { cart.OverliftTime = true; });
-            CartDefinition resetP = cart;
-            if (resetP != null && resetP.ResetPressed == true)
+            if (cart != null && cart.ResetPressed == true)
             {
                 if (cart.OverliftTime == true)
                     cart.OverliftTime = false;

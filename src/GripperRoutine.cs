@@ -22,9 +22,6 @@ namespace ZenbeRia
 {
     public class GripperRoutine : LadderLogic<CartDefinition>
     {
-        private bool _lastOpenGripperManual;
-        private bool _lastCloseGripperManual;
-
         public override void Operation(int iteration)
         {
             try

@@ -58,14 +58,14 @@ namespace ZenbeRia
 
         /// <summary>
         /// Copies the live values into their 1-suffixed fields on every cycle. The casts convert
-        /// AgvID and both battery thresholds to int and MaxManualLiftSpeed to float.
+        /// AgvID and both battery thresholds to int.
         /// </summary>
         public void SetSaveParams()
         {
             cart.BodyCode1 = cart.BodyCode;
             cart.AgvID1 = (int)cart.AgvID;
             cart.ManualSpeed1 = cart.ManualSpeed;
-            cart.LiftSpeed1 = (float)cart.MaxManualLiftSpeed;
+            cart.LiftSpeed1 = cart.MaxManualLiftSpeed;
             cart.LowBatteryAlarmThreshold1 = (int)cart.LowBatteryAlarmThreshold;
             cart.LowBatteryStopThreshold1 = (int)cart.LowBatteryStopThreshold;
             
