@@ -757,11 +757,11 @@ public class CartDefinition : DiffWheelCartDefinition
         {
             try
             {
-                float SacleMesh = ActualLiftPosition > 50 ? LoadedSetSacleMeshLoaded : SetSacleMeshLoaded;
+                float scaleMesh = ActualLiftPosition > 50 ? LoadedSetSacleMeshLoaded : SetSacleMeshLoaded;
                 LadderLogic.FlipFlop(ref flip, 1000, true, false);
                 // Wait() blocks the calling SetDetour thread until the reply arrives; any
                 // exception is printed to the console and the loop goes on.
-                LadderLogic.TriggerIfChanged(() => flip, _ => { hc.GetStringAsync($"http://127.0.0.1:4321/call?cmd=odometry_{odometryNub}.ScaleMesh({SacleMesh})").Wait(); });
+                LadderLogic.TriggerIfChanged(() => flip, _ => { hc.GetStringAsync($"http://127.0.0.1:4321/call?cmd=odometry_{odometryNub}.ScaleMesh({scaleMesh})").Wait(); });
             }
             catch (Exception e)
             {

@@ -199,7 +199,7 @@ namespace ZenbeRia
         /// IORoutine calls this on every input pass with cart.BrakeEnable, so an implementation
         /// gets the full desired state each time rather than only on changes.
         /// </summary>
-        public abstract void BrakeEnable(bool writeBrak);
+        public abstract void BrakeEnable(bool writeBrake);
 
         #region Gripper / 机械臂 API
         /// <summary>抓手开启</summary>

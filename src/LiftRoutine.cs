@@ -57,7 +57,7 @@ namespace ZenbeRia
         /// 归零过程协程，基于异步操作的思路设计
         /// </summary>
         /// <returns></returns>
-        IEnumerable<bool> ZeroPointwSearchWay()
+        IEnumerable<bool> ZeroPointSearchWay()
         {
             #region 读一次输入接口
             Read();
@@ -181,7 +181,7 @@ namespace ZenbeRia
                 // A new search is created only when none is running and OriginInitialized is still
                 // false. It is first stepped on the next cycle. Clearing OriginInitialized later
                 // restarts homing from the beginning.
-                _originRoutine = ZeroPointwSearchWay().GetEnumerator();
+                _originRoutine = ZeroPointSearchWay().GetEnumerator();
             }
         }
 

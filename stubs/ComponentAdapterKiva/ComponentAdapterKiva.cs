@@ -85,7 +85,7 @@ namespace ComponentAdapterKiva
         public override int ReadGood3() => Good3;
         public override int ReadGood4() => Good4;
 
-        public override void BrakeEnable(bool writeBrak) => Brake = writeBrak;
+        public override void BrakeEnable(bool writeBrake) => Brake = writeBrake;
 
         public override void OpenGripper(bool open) => OpenCommand = open;
         public override void CloseGripper(bool close) => CloseCommand = close;
